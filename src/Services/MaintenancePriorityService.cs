@@ -1,0 +1,135 @@
+using VELTADEX.Maintenance.API.Helpers;
+using VELTADEX.Maintenance.API.Model;
+using VELTADEX.Maintenance.Entities;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace VELTADEX.Maintenance.API.Services
+{
+    public class MaintenancePriorityService : ICRUDService<MaintenancePriority, MaintenancePriority>, IDisposable
+    {
+        private readonly ILogger logger;
+        private readonly VELTADEXMaintenanceDbContext context;
+
+        public MaintenancePriorityService(VELTADEXMaintenanceDbContext dbContext, ILogger<InterventionService> logger)
+        {
+            context = dbContext;
+            this.logger = logger;
+        }
+
+        public IQueryable<MaintenancePriority> List(string userId = null)
+        {
+            if (context == null)
+            {
+                return new List<MaintenancePriority>().AsQueryable();
+            }
+
+            try
+            {
+                return context.MaintenancePriorities.AsNoTracking();
+            }
+            catch (Exception e)
+            {
+                if (logger.IsEnabled(LogLevel.Critical))
+                {
+                    logger.LogCritical(0, e, e.Message);
+                }
+
+                throw;
+            }
+        }
+
+        public async Task<MaintenancePriority> GetAsync(int id, string userId = null)
+        {
+            if (context == null)
+            {
+                return null;
+            }
+
+            try
+            {
+                var data = await context.MaintenancePriorities.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
+
+                return data;
+            }
+            catch (Exception e )
+            {
+                if (logger.IsEnabled(LogLevel.Critical))
+                {
+                    logger.LogCritical(0, e, e.Message );
+                }
+
+                throw;
+            }
+        }
+
+        public async Task<Result> CreateAsync(MaintenancePriority data, string userId = null)
+        {
+            if (data.Id > 0 || context == null)
+            {
+                return new Result(false, "Argumentos inválidos");
+            }
+
+            var model = new MaintenancePriorityModel 
+            {
+                Name = data.Name,
+                Options = data.Options
+            };
+
+            var result = await Execute(() =>context.MaintenancePriorities.Add(model));
+
+            if (result.Success)
+            {
+                data.Id = model.Id;
+            }
+
+            return result;
+        }
+
+        public async Task<Result> UpdateAsync(MaintenancePriority data, string userId = null)
+        {
+            if (data.Id <= 0 || context == null)
+            {
+                return new Result(false, "Argumentos inválidos");
+            }
+
+            var result = await Execute(() =>
+            {
+                var entity = context.MaintenancePriorities.FirstOrDefault(x => x.Id == data.Id);
+                if (entity != null)
+                {
+                    context.Entry(entity).CurrentValues.SetValues(data);
+                }
+            });
+
+            return result;
+        }
+
+        private async Task<Result> Execute(Action action)
+        {
+            try
+            {
+                action.Invoke();
+
+                await context.SaveChangesAsync();
+
+                return new Result(true);
+            }
+            catch (Exception e)
+            {
+                if (logger.IsEnabled(LogLevel.Critical))
+                {
+                    logger.LogCritical(0, e, e.Message);
+                }
+
+                return new Result(false, e.Message);
+            }
+        }
+
+        public void Dispose() { }
+    }
+}
