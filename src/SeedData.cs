@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using VELTADEX.Maintenance.API.Model;
 using Microsoft.Extensions.Configuration;
+using OpenIddict.Abstractions;
 using OpenIddict.Core;
 
 namespace VELTADEX.Maintenance.API

@@ -3,7 +3,6 @@ using VELTADEX.Maintenance.API.Extensions.Mappers;
 using VELTADEX.Maintenance.API.Helpers;
 using VELTADEX.Maintenance.API.Model;
 using VELTADEX.Maintenance.API.Services;
-using VELTADEX.Maintenance.API.Services.Interface;
 using VELTADEX.Maintenance.API.Services.UnitsOfWork;
 using VELTADEX.Maintenance.API.ViewModels.Business;
 using VELTADEX.Maintenance.Entities;

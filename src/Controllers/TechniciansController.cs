@@ -1,6 +1,5 @@
 using VELTADEX.Maintenance.API.Helpers;
 using VELTADEX.Maintenance.API.Model;
-using VELTADEX.Maintenance.API.Models;
 using VELTADEX.Maintenance.API.Services;
 using VELTADEX.Maintenance.Entities;
 using Microsoft.AspNetCore.Authorization;

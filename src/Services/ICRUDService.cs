@@ -1,5 +1,4 @@
 using VELTADEX.Maintenance.API.Helpers;
-using VELTADEX.Maintenance.Documents.Models;
 using VELTADEX.Maintenance.Entities;
 using System;
 using System.Linq;
@@ -20,5 +19,6 @@ namespace VELTADEX.Maintenance.API.Services
         Task<TModel> GetAsync(int id, string userId = null);
         Task<Result> CreateAsync(TModel data, string userId = null);
         Task<Result> UpdateAsync(TModel data, string userId = null);
+        Task<Result> DeleteAsync(int id, string userId = null);
     }
 }

@@ -35,7 +35,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => String.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 return query;
@@ -60,7 +60,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => String.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var data = await query.FirstOrDefaultAsync(x => x.Id == id);
@@ -138,7 +138,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.InterventionExternalReport.Intervention.Technician)
-                        .Where(x => String.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var dbData = query.FirstOrDefault(x => x.Id == data.Id);
@@ -174,7 +174,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.InterventionExternalReport.Intervention.Technician)
-                        .Where(x => String.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var data = query.Where(x => x.InterventionExternalReportId == interventionReportId).ToList();
@@ -185,6 +185,17 @@ namespace VELTADEX.Maintenance.API.Services
             });
 
             return result;
+        }
+
+
+        public (IQueryable<Entity.InterventionExternalMaterial>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            throw new NotImplementedException();
         }
 
         private async Task<Result> Execute(Action action)

@@ -36,7 +36,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => String.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 return query;
@@ -61,7 +61,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => String.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var data = await query.FirstOrDefaultAsync(x => x.Id == id);
@@ -106,7 +106,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => String.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var data = await query
@@ -167,7 +167,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.Intervention.Technician)
-                        .Where(x => String.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var dbData = query.FirstOrDefault(x => x.Id == data.Id);
@@ -183,6 +183,17 @@ namespace VELTADEX.Maintenance.API.Services
             });
 
             return result;
+        }
+
+
+        public (IQueryable<Entity.InterventionExternalReport>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            throw new NotImplementedException();
         }
 
         private async Task<Result> Execute(Action action)

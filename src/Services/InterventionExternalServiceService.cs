@@ -13,7 +13,7 @@ namespace VELTADEX.Maintenance.API.Services
     /// <summary>
     /// Service for the outside-service entries on intervention external reports. A null or
     /// whitespace userId means no owner filter; otherwise only entries whose report's intervention
-    /// technician has that ApplicationUserId, compared case-insensitively, are read or changed.
+    /// technician has that ApplicationUserId are read or changed.
     /// </summary>
     public class InterventionExternalServiceService : ICRUDService<InterventionExternalService, InterventionExternalService>, IDisposable
     {
@@ -43,7 +43,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 return query;
@@ -59,7 +59,7 @@ namespace VELTADEX.Maintenance.API.Services
         /// <summary>
         /// Every call throws NotImplementedException.
         /// </summary>
-        public (IQueryable<InterventionExternalService> Data, int Count) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        public (IQueryable<InterventionExternalService>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
         {
             throw new NotImplementedException();
         }
@@ -82,7 +82,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
 
@@ -188,7 +188,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.InterventionExternalReport.Intervention.Technician)
-                        .Where(x => string.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 // If the id is not found, or is owned by someone else, nothing changes and the
@@ -228,7 +228,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.InterventionExternalReport.Intervention.Technician)
-                        .Where(x => string.Equals(x.InterventionExternalReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.InterventionExternalReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 // Deletes all of the report's entries in one save. If none match, the result is
@@ -256,6 +256,12 @@ namespace VELTADEX.Maintenance.API.Services
                 .FirstOrDefault();
 
             return report != null && string.Equals(report.Intervention?.Technician?.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase);
+        }
+
+
+        public Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

@@ -12,8 +12,7 @@ namespace VELTADEX.Maintenance.API.Services
 {
     /// <summary>
     /// Service for the materials used on intervention reports. A null or whitespace userId disables
-    /// the owner filter; otherwise rows are limited to the technician with that ApplicationUserId,
-    /// compared case-insensitively.
+    /// the owner filter; otherwise rows are limited to the technician with that ApplicationUserId.
     /// </summary>
     public class InterventionMaterialService : ICRUDService<InterventionMaterial, InterventionMaterial>, IDisposable
     {
@@ -43,7 +42,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 return query;
@@ -59,7 +58,7 @@ namespace VELTADEX.Maintenance.API.Services
         /// <summary>
         /// Every call throws NotImplementedException.
         /// </summary>
-        public (IQueryable<InterventionMaterial> Data, int Count) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        public (IQueryable<InterventionMaterial>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
         {
             throw new NotImplementedException();
         }
@@ -81,7 +80,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
 
@@ -185,7 +184,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.InterventionReport.Intervention.Technician)
-                        .Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 // A missing or foreign id leaves the data untouched, and the result is still
@@ -224,7 +223,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     query = query
                         .Include(x => x.InterventionReport.Intervention.Technician)
-                        .Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                        .Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 // Removes every material on the report in one save. If none match, the result is
@@ -252,6 +251,12 @@ namespace VELTADEX.Maintenance.API.Services
                 .FirstOrDefault();
 
             return report != null && string.Equals(report.Intervention?.Technician?.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase);
+        }
+
+
+        public Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

@@ -43,9 +43,9 @@ namespace VELTADEX.Maintenance.API.Services
                 // Filter only the entities of the user logged
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    // The comparison ignores case, and the user filter applies only when userId is
+                    // The user filter applies only when userId is
                     // non-blank; a null or whitespace userId returns every technician's reports.
-                    query = query.Where(x => string.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 return query;
@@ -75,7 +75,7 @@ namespace VELTADEX.Maintenance.API.Services
                 // Filter only the entities of the user logged
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var model = await query.FirstOrDefaultAsync(x => x.Id == id);
@@ -125,7 +125,7 @@ namespace VELTADEX.Maintenance.API.Services
                 // Filter only the entities of the user logged
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 // Picks the report with the latest DateStart for the job; with equal start dates
@@ -203,7 +203,7 @@ namespace VELTADEX.Maintenance.API.Services
                 // Filter only the entities of the user logged
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 // When no report matches the Id, or it belongs to another user, nothing changes
@@ -229,6 +229,17 @@ namespace VELTADEX.Maintenance.API.Services
             });
 
             return result;
+        }
+
+
+        public (IQueryable<InterventionReport>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace VELTADEX.Maintenance.API.Services
                 var query = context.Interventions.Include(x => x.Technician).AsNoTracking();
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Technician.ApplicationUserId == userId);
                 }
 
                 // The query is deferred: database errors during enumeration surface at the caller,
@@ -112,7 +112,7 @@ namespace VELTADEX.Maintenance.API.Services
         /// <returns>
         /// All the interventions of the given building.
         /// </returns>
-        public (IQueryable<InterventionHistoryEntityModel> Interventions, int Count) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        public (IQueryable<InterventionHistoryEntityModel>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
         {
             // Grouping, search, sorting and counting happen before paging. The count is the total
             // number of matches, not the size of the returned page.
@@ -151,7 +151,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    filtered = filtered.Where(x => string.Equals(x.TechnicianId, userId, StringComparison.OrdinalIgnoreCase));
+                    filtered = filtered.Where(x => x.TechnicianId == userId);
                 }
 
                 var ids = filtered.Select(x => x.Intervention);
@@ -291,7 +291,7 @@ namespace VELTADEX.Maintenance.API.Services
                 var query = context.Interventions.Include(x => x.Technician).AsQueryable();
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.Technician.ApplicationUserId == userId);
                 }
 
                 var model = await query.FirstOrDefaultAsync(x => x.Id == id);

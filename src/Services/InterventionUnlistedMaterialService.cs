@@ -39,7 +39,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    entities = entities.Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    entities = entities.Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 return entities;
@@ -70,7 +70,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    entities = entities.Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    entities = entities.Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var data = await entities.FirstOrDefaultAsync(x => x.Id == id);
@@ -149,7 +149,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    entities = entities.Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    entities = entities.Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var entity = entities.FirstOrDefault(x => x.Id == data.Id);
@@ -185,7 +185,7 @@ namespace VELTADEX.Maintenance.API.Services
 
                 if (!string.IsNullOrWhiteSpace(userId))
                 {
-                    query = query.Where(x => string.Equals(x.InterventionReport.Intervention.Technician.ApplicationUserId, userId, StringComparison.OrdinalIgnoreCase));
+                    query = query.Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
                 var entities = query.Where(x => x.InterventionReportId == interventionReportId).ToList();
@@ -196,6 +196,17 @@ namespace VELTADEX.Maintenance.API.Services
             });
 
             return result;
+        }
+
+
+        public (IQueryable<Entities.InterventionUnlistedMaterial>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            throw new NotImplementedException();
         }
 
         private async Task<Result> Execute(Action action)

@@ -53,7 +53,7 @@ namespace VELTADEX.Maintenance.API.Services
         /// <summary>
         /// Paged search is not available for materials and throws on any call.
         /// </summary>
-        public (IQueryable<Entities.Material> items, int total) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        public (IQueryable<Entities.Material>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
         {
             throw new NotImplementedException();
         }
@@ -140,6 +140,26 @@ namespace VELTADEX.Maintenance.API.Services
             });
             return result;
         }
+
+        public async Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            if (id <= 0 || context == null)
+            {
+                return new Result(false, "Argumentos inválidos");
+            }
+
+            var result = await Execute(() =>
+            {
+                // A missing id removes nothing and still reports success.
+                var model = context.Materials.FirstOrDefault(x => x.Id == id);
+                if (model != null)
+                {
+                    context.Materials.Remove(model);
+                }
+            });
+            return result;
+        }
+
         /// <summary>
         /// Runs the staged change, then saves. Any exception is logged and returned as a failed
         /// Result with the exception message.

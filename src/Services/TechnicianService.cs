@@ -50,7 +50,7 @@ namespace VELTADEX.Maintenance.API.Services
         /// <summary>
         /// Paged search is not available for technicians and throws on any call.
         /// </summary>
-        public (IQueryable<Entities.Technician> items, int total) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
+        public (IQueryable<Entities.Technician>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
         {
             throw new NotImplementedException();
         }
@@ -131,11 +131,10 @@ namespace VELTADEX.Maintenance.API.Services
 
             try
             {
-                // Whether this case-insensitive comparison runs in SQL or in memory depends on the
-                // EF Core version's translation.
+                // The comparison runs in SQL.
                 var model = await context.Technicians
                 .AsNoTracking()               
-                .FirstOrDefaultAsync(x => string.Equals(x.ApplicationUserId, userId, StringComparison.InvariantCultureIgnoreCase));
+                .FirstOrDefaultAsync(x => x.ApplicationUserId == userId);
                
 
                 return model;
@@ -202,6 +201,26 @@ namespace VELTADEX.Maintenance.API.Services
             });
             return result;
         }
+
+        public async Task<Result> DeleteAsync(int id, string userId = null)
+        {
+            if (id <= 0 || context == null)
+            {
+                return new Result(false, "Argumentos inválidos");
+            }
+
+            var result = await Execute(() =>
+            {
+                // A missing id removes nothing and still reports success.
+                var model = context.Technicians.FirstOrDefault(x => x.Id == id);
+                if (model != null)
+                {
+                    context.Technicians.Remove(model);
+                }
+            });
+            return result;
+        }
+
         /// <summary>
         /// A failed save returns Result(false, message) instead of throwing. The context keeps any
         /// added or modified entries after a failure.

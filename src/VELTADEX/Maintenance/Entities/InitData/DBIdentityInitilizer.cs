@@ -33,6 +33,11 @@ namespace VELTADEX.Maintenance.Entities.InitData
                 {
                     await CreateRolesAndAdminUser(serviceProvider);
                 }
+
+                if (env.IsDevelopment())
+                {
+                    await CreateUsers(serviceProvider);
+                }
             }
             catch (Exception ex)
             {

@@ -1,0 +1,8 @@
+namespace VELTADEX.Maintenance.Entities
+{
+    public enum TecnicianType
+    {
+        Normal,
+        Outsourcing
+    }
+}

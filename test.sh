@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Installs and starts what the tests need (PostgreSQL 15, libgdiplus), makes the role and the
+# databases, then runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+if ! command -v pg_ctlcluster >/dev/null || ! ldconfig -p | grep -q libgdiplus; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql libgdiplus >/dev/null
+fi
+pg_ctlcluster 15 main start 2>/dev/null || true
+until pg_isready -q -h localhost; do sleep 1; done
+
+su postgres -c "psql -qtc \"SELECT 1 FROM pg_roles WHERE rolname = 'veltadex'\"" | grep -q 1 \
+    || su postgres -c "psql -qc \"CREATE ROLE veltadex LOGIN CREATEDB PASSWORD 'veltadex'\""
+for db in veltadex veltadex_test; do
+    su postgres -c "psql -qtc \"SELECT 1 FROM pg_database WHERE datname = '$db'\"" | grep -q 1 \
+        || su postgres -c "createdb -O veltadex $db"
+done
+
+dotnet test tests/VELTADEX.Maintenance.API.Tests "$@"
