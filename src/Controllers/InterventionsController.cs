@@ -39,7 +39,7 @@ namespace VELTADEX.Maintenance.API.Controllers
         protected readonly AdminDocumentsController adminDocumentsController;
 
         [HttpPost("{intervention}/reports/{report}/{category}")]
-        public async Task<IActionResult> PostDocument(IFormFile file, string category, int interventionId, int reportId)
+        public async Task<IActionResult> PostDocument(IFormFile file, string category, [FromRoute(Name = "intervention")] int interventionId, [FromRoute(Name = "report")] int reportId)
         {
             try
             {
@@ -605,14 +605,12 @@ namespace VELTADEX.Maintenance.API.Controllers
                 logger.LogInformation($"Entering {this.GetType().Name}.ListReport");
                 
 
-                var result = reportUnitOfWork.List(this.UserId)
+                var result = externalReportUnitOfWork.List(this.UserId)
                         .Where(x=>x.InterventionId == id)
                         .ToList();
 
                 return Ok(result.Select(x => new InterventionReportViewModel {
-                    DateEnd = x.DateEnd?.ToString("yyyy-MM-dd HH:mm:ss"),
                     DateStart = x.DateStart?.ToString("yyyy-MM-dd HH:mm:ss"),
-                    Duration = x.Duration,
                     Id = x.Id,
                     InterventionId = x.InterventionId
                 }).ToList());
@@ -631,31 +629,16 @@ namespace VELTADEX.Maintenance.API.Controllers
             try
             {
                 logger.LogInformation($"Entering {this.GetType().Name}.GetReport");
-                var result = await reportUnitOfWork.GetAsync(report, this.UserId);
+                var result = await externalReportUnitOfWork.GetAsync(report, this.UserId);
                 if (result?.InterventionId == intervention)
                 {
                     return Ok(
                         new InterventionReportViewModel
                         {
-                            DateEnd = result.DateEnd?.ToString("yyyy-MM-dd HH:mm:ss"),
                             DateStart = result.DateStart?.ToString("yyyy-MM-dd HH:mm:ss"),
-                            Duration = result.Duration,
                             Id = result.Id,
                             InterventionId = result.InterventionId,
-                            Observations = result.Observations,
-                            Materials = result.Materials.Select(x=>new InterventionMaterialViewModel
-                            {
-                                Id = x.Id,
-                                MaterialId = x.MaterialId,
-                                Quantity = x.Quantity
-                            }).ToList(),
-                            UnlistedMaterials = result.UnlistedMaterials.Select(x=>new InterventionUnlistedMaterialViewModel
-                            {
-                                Id = x.Id,
-                                Name = x.Description,
-                                Quantity = x.Quantity,
-                                UnitCost = x.Cost
-                            }).ToList()
+                            Observations = result.Observations
                         }
                         );
                 }

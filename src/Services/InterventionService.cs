@@ -129,6 +129,7 @@ namespace VELTADEX.Maintenance.API.Services
                                    .Include(x => x.Intervention.Status)
                                    .Include(x => x.Intervention.Technician)
                                    .Where(x => x.Intervention.CommonholdId == commonholdId)
+                                   .AsEnumerable()
                                    .GroupBy(x => x.InterventionId)
                                    .Select(x => x.FirstOrDefault(f => f.DateStart == x.Max(m => m.DateStart)));
 
@@ -154,7 +155,7 @@ namespace VELTADEX.Maintenance.API.Services
                     filtered = filtered.Where(x => x.TechnicianId == userId);
                 }
 
-                var ids = filtered.Select(x => x.Intervention);
+                var ids = filtered.Select(x => x.Intervention).AsQueryable();
 
                 // Every space-separated word must match at least one field, so the words are
                 // combined with AND. Repeated spaces produce no empty terms.
@@ -185,8 +186,8 @@ namespace VELTADEX.Maintenance.API.Services
                     ids = ids.OrderByDescending(x => x.Id);
                 }
 
-                // The whole filtered set is materialized here. Count and Skip/Take then run in
-                // memory, and the returned IQueryable wraps that in-memory list.
+                // The commonhold's reports were read before grouping, so grouping, search, sort,
+                // Count and Skip/Take run in memory, and the returned IQueryable wraps that list.
                 var filteredList = ids.ToList();
                 var count = filteredList.Count;
 
@@ -850,12 +851,14 @@ namespace VELTADEX.Maintenance.API.Services
                                   .Interventions
                                   .Include(x => x.Technician)
                                   .Include(x => x.AdjustmentMaterials)
+                                  .ThenInclude(x => x.Material)
                                   .Include(x => x.Reports)
                                   .ThenInclude(x => x.Materials)
                                   .ThenInclude(x => x.Material)
                                   .Include(x => x.Reports)
                                   .ThenInclude(x => x.UnlistedMaterials)
                                   .Where(x => x.Id == id && x.StatusId >= 6)
+                                  .AsAsyncEnumerable()
                                   .Select(x => new InterventionInvoiceEntityModel
                                   {
                                       Id = x.Id,

@@ -128,7 +128,9 @@ namespace VELTADEX.Maintenance.API.Services
             {
                 InterventionReportId = x.InterventionReportId,
                 Description = x.Description ,
-                Quantity = x.Quantity
+                Quantity = x.Quantity,
+                Price = x.Price,
+                Cost = x.Cost
             }).ToList()));
 
             return result;

@@ -78,16 +78,16 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                         // the transaction see the earlier writes.
                         Save();
                         // Materials are replaced, not merged: every existing row for the
-                        // intervention is deleted and the given list is inserted in its place.
-                        res = await interventionMaterialService.DeleteBulkAsync(report.InterventionId, userId);
+                        // report is deleted and the given list is inserted in its place.
+                        res = await interventionMaterialService.DeleteBulkAsync(report.Id, userId);
                     }
 
                     if (res.Success)
                     {
                         Save();
-                        // An empty materials list leaves the intervention with no listed materials
+                        // An empty materials list leaves the report with no listed materials
                         // after the delete above.
-                        res = await interventionMaterialService.CreateBulkAsync(report.InterventionId, materials, userId);
+                        res = await interventionMaterialService.CreateBulkAsync(report.Id, materials, userId);
                     }
 
                     if (res.Success)
@@ -95,13 +95,13 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                         Save();
                         // Unlisted materials are replaced the same way as listed ones, by delete
                         // then insert.
-                        res = await interventionUnlistedMaterialService.DeleteBulkAsync(report.InterventionId, userId);
+                        res = await interventionUnlistedMaterialService.DeleteBulkAsync(report.Id, userId);
                     }
 
                     if (res.Success)
                     {
                         Save();
-                        res = await interventionUnlistedMaterialService.CreateBulkAsync(report.InterventionId, unlistedMaterials, userId);
+                        res = await interventionUnlistedMaterialService.CreateBulkAsync(report.Id, unlistedMaterials, userId);
                     }
 
                     if (res.Success)
@@ -195,6 +195,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                     Observations = x.Observations,
                     Materials = interventionMaterials
                         .Where(y => y.InterventionReportId == x.Id)
+                        .AsEnumerable()
                         .Select(y => new InterventionMaterialEntityModel
                         {
                             Id = y.Id,
@@ -262,6 +263,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                     .Select(x => new InterventionMaterialEntityModel
                     {
                         Id = x.Id,
+                        MaterialId = x.MaterialId,
                         Name = old_materials.FirstOrDefault(z => z.Id == x.MaterialId)?.Name,
                         Quantity = x.Quantity
                     })
