@@ -13,9 +13,9 @@ until pg_isready -q -h localhost; do sleep 1; done
 
 su postgres -c "psql -qtc \"SELECT 1 FROM pg_roles WHERE rolname = 'veltadex'\"" | grep -q 1 \
     || su postgres -c "psql -qc \"CREATE ROLE veltadex LOGIN CREATEDB PASSWORD 'veltadex'\""
-for db in veltadex veltadex_test; do
-    su postgres -c "psql -qtc \"SELECT 1 FROM pg_database WHERE datname = '$db'\"" | grep -q 1 \
-        || su postgres -c "createdb -O veltadex $db"
-done
+su postgres -c "psql -qtc \"SELECT 1 FROM pg_database WHERE datname = 'veltadex'\"" | grep -q 1 \
+    || su postgres -c "createdb -O veltadex veltadex"
+# The tests start on a new database: the program's start migrates and seeds it.
+su postgres -c "dropdb --if-exists --force veltadex_test"
 
 dotnet test tests/VELTADEX.Maintenance.API.Tests "$@"

@@ -89,15 +89,11 @@ namespace VELTADEX.Maintenance.API
             services.AddScoped<InterventionService>();
             services.AddScoped<InterventionUnlistedMaterialService>();
             services.AddScoped<MaintenancePriorityService>();
-            services.AddScoped<MaintenanceStatusService>();
-            services.AddScoped<ManagerService>();
             services.AddScoped<MaterialService>();
             services.AddScoped<TechnicianService>();
             services.AddScoped<InterventionReportUnitOfWork>();
             services.AddScoped<InterventionExternalReportUnitOfWork>();
             services.AddSingleton<DocumentProviderFactory>();
-            services.AddTransient<IEmailSender, AuthMessageSender>();
-            services.AddTransient<ISmsSender, AuthMessageSender>();
 
             services.AddControllersWithViews()
                 .AddControllersAsServices()
