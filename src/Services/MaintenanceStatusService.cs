@@ -109,7 +109,6 @@ namespace VELTADEX.Maintenance.API.Services
             return result;
         }
 
-
         public (IQueryable<MaintenanceStatus>, int) Find(string commonholdId, int page = 1, int pageSize = 10, string[] sort = null, string search = null, string userId = null)
         {
             throw new NotImplementedException();
