@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v pg_ctlcluster >/dev/null || ! ldconfig -p | grep -q libgdiplus; then
+if ! dpkg -s postgresql libgdiplus >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql libgdiplus >/dev/null
 fi
