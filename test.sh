@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs and starts what the tests need (PostgreSQL 15, libgdiplus), makes the role and the
-# databases, then runs the tests.
+# database, drops the test database, then runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
 
