@@ -29,19 +29,11 @@ namespace VELTADEX.Maintenance.API.Tests
         {
             var material = (int)(await api.Json("Admin", HttpMethod.Post, "/api/admin/materials", new { name = "Torneira " + commonholdId, defaultPrice = 20m, defaultCost = 12m }))["relatedData"];
             var id = await api.CreateIntervention(commonholdId);
-            var report = (int)(await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{id}/reports"))["reportId"];
-            var saved = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/5", ApiFixture.Form(new
-            {
-                interventionId = id,
-                dateStart = "09:00:00",
-                dateEnd = "11:00:00",
-                duration = 120,
-                estimatedDateStart = "09:00:00",
-                estimatedDateEnd = "10:00:00",
-                observations = "Trocada torneira",
-                materials = new[] { new { materialId = material, quantity = 2m } },
-                unlistedMaterials = new[] { new { name = "Vedante", quantity = 3m, unitCost = 0.75m } }
-            }));
+            var report = await api.StartReport(id);
+            var saved = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/5", ApiFixture.Form(ApiFixture.Report(
+                id,
+                new[] { new { materialId = material, quantity = 2m } },
+                new[] { new { name = "Vedante", quantity = 3m, unitCost = 0.75m } })));
             Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
             return (id, report, material);
         }
@@ -142,7 +134,7 @@ namespace VELTADEX.Maintenance.API.Tests
 
             var invoice = await api.Get("Admin", $"/api/admin/interventions/{id}/invoice");
             Assert.Equal(4.78m, (decimal)invoice["technicianRate"]);
-            Assert.Equal(120, (int)invoice["timeDeclared"]);
+            Assert.Equal(90, (int)invoice["timeDeclared"]);
             Assert.Equal(15, (int)invoice["timeMargin"]);
             Assert.Contains("Revisto", (string)invoice["technicianObservations"]);
             var lines = invoice["materials"].Select(x => ((string)x["name"], (decimal)x["quantity"], (decimal)x["unitPrice"])).ToList();

@@ -134,6 +134,29 @@ namespace VELTADEX.Maintenance.API.Tests
             return (int)result["relatedData"];
         }
 
+        public async Task<int> StartReport(int intervention)
+        {
+            return (int)(await Json(Technician, HttpMethod.Post, $"/api/interventions/{intervention}/reports"))["reportId"];
+        }
+
+        /// <summary>
+        /// The JSON model of a report save, times as the technicians' front end sends them.
+        /// </summary>
+        public static object Report(int intervention, object materials, object unlisted = null) => new
+        {
+            interventionId = intervention,
+            dateStart = "09:00:00",
+            dateEnd = "10:30:00",
+            duration = 90,
+            estimatedDateStart = "09:00:00",
+            estimatedDateEnd = "10:00:00",
+            estimatedDuration = 60,
+            observations = "Feito",
+            fullSweep = true,
+            materials,
+            unlistedMaterials = unlisted ?? new object[0]
+        };
+
         public void AddCommonhold(string id)
         {
             Db(context => context.Database.ExecuteSqlInterpolated($"INSERT INTO \"Commonholds\" (\"Id\") VALUES ({id}) ON CONFLICT DO NOTHING"));

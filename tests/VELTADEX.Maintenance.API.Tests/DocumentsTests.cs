@@ -128,11 +128,9 @@ namespace VELTADEX.Maintenance.API.Tests
             Assert.Equal(png, await download.Content.ReadAsByteArrayAsync());
             Assert.Equal(HttpStatusCode.InternalServerError, (await api.Send(ApiFixture.Technician, HttpMethod.Get, $"/api/interventions/{others}/Images")).StatusCode);
 
-            var report = (int)(await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{id}/reports"))["reportId"];
+            var report = await api.StartReport(id);
             // A report save carries its own files.
-            var saved = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/3", ApiFixture.Form(
-                new { interventionId = id, dateStart = "08:00:00", dateEnd = "09:00:00", estimatedDateStart = "08:00:00", estimatedDateEnd = "09:00:00", duration = 60, materials = new object[0], unlistedMaterials = new object[0] },
-                ("images", "antes.jpg", png)));
+            var saved = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/3", ApiFixture.Form(ApiFixture.Report(id, new object[0]), ("images", "antes.jpg", png)));
             Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
 
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("notas")), "file", "notas.txt" } };

@@ -18,21 +18,6 @@ namespace VELTADEX.Maintenance.API.Tests
             this.api = api;
         }
 
-        private static object Report(int intervention, object materials, object unlisted = null) => new
-        {
-            interventionId = intervention,
-            dateStart = "09:00:00",
-            dateEnd = "10:30:00",
-            duration = 90,
-            estimatedDateStart = "09:00:00",
-            estimatedDateEnd = "10:00:00",
-            estimatedDuration = 60,
-            observations = "Feito",
-            fullSweep = true,
-            materials,
-            unlistedMaterials = unlisted ?? new object[0]
-        };
-
         private async Task<int> Material(string name) =>
             (int)(await api.Json("Admin", HttpMethod.Post, "/api/admin/materials", new { name, defaultPrice = 2m, defaultCost = 1m }))["relatedData"];
 
@@ -62,7 +47,7 @@ namespace VELTADEX.Maintenance.API.Tests
             var read = await api.Get(ApiFixture.Technician, $"/api/interventions/{id}");
             Assert.Equal("Porta da entrada", (string)read["initialObservations"]);
             Assert.Equal(JTokenType.Null, read["currentReportId"].Type);
-            var report = (int)(await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{id}/reports"))["reportId"];
+            var report = await api.StartReport(id);
             Assert.Equal(report, (int)(await api.Get(ApiFixture.Technician, $"/api/interventions/{id}"))["currentReportId"]);
 
             Assert.True((bool)(await api.Json(ApiFixture.Technician, HttpMethod.Delete, $"/api/interventions/{id}"))["success"]);
@@ -79,7 +64,7 @@ namespace VELTADEX.Maintenance.API.Tests
                 await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{id}/reports");
             }
 
-            var done = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{ids[0]}/reports/{(int)(await api.Get(ApiFixture.Technician, $"/api/interventions/{ids[0]}"))["currentReportId"]}/5", ApiFixture.Form(Report(ids[0], new object[0])));
+            var done = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{ids[0]}/reports/{(int)(await api.Get(ApiFixture.Technician, $"/api/interventions/{ids[0]}"))["currentReportId"]}/5", ApiFixture.Form(ApiFixture.Report(ids[0], new object[0])));
             Assert.Equal(HttpStatusCode.OK, done.StatusCode);
 
             var page = await api.Get(ApiFixture.Technician, $"/api/interventions/Find?commonholdId={hold}&includePending=true&pageSize=2&page=2");
@@ -114,7 +99,7 @@ namespace VELTADEX.Maintenance.API.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await api.Send(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{first}/reports")).StatusCode);
 
             // Saving in status 4 suspends it; starting again resumes the same report.
-            var suspended = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{first}/reports/{(int)started["reportId"]}/4", ApiFixture.Form(Report(first, new object[0])));
+            var suspended = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{first}/reports/{(int)started["reportId"]}/4", ApiFixture.Form(ApiFixture.Report(first, new object[0])));
             Assert.Equal(HttpStatusCode.OK, suspended.StatusCode);
             var resumed = await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{first}/reports");
             Assert.Equal((int)started["reportId"], (int)resumed["reportId"]);
@@ -126,15 +111,15 @@ namespace VELTADEX.Maintenance.API.Tests
             int cable = await Material("Cabo"), tap = await Material("Torneira");
             var id = await api.CreateIntervention("SAVE1");
             var other = await api.CreateIntervention("SAVE1");
-            var otherReport = (int)(await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{other}/reports"))["reportId"];
-            var otherSaved = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{other}/reports/{otherReport}/3", ApiFixture.Form(Report(other, new[] { new { materialId = cable, quantity = 7m } })));
+            var otherReport = await api.StartReport(other);
+            var otherSaved = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{other}/reports/{otherReport}/3", ApiFixture.Form(ApiFixture.Report(other, new[] { new { materialId = cable, quantity = 7m } })));
             Assert.Equal(HttpStatusCode.OK, otherSaved.StatusCode);
 
-            var report = (int)(await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{id}/reports"))["reportId"];
+            var report = await api.StartReport(id);
             var unlisted = new[] { new { name = "Vedante", quantity = 3m, unitCost = 0.75m } };
-            var first = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/3", ApiFixture.Form(Report(id, new[] { new { materialId = cable, quantity = 2.5m }, new { materialId = tap, quantity = 1m } }, unlisted)));
+            var first = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/3", ApiFixture.Form(ApiFixture.Report(id, new[] { new { materialId = cable, quantity = 2.5m }, new { materialId = tap, quantity = 1m } }, unlisted)));
             Assert.Equal(HttpStatusCode.OK, first.StatusCode);
-            var second = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/5", ApiFixture.Form(Report(id, new[] { new { materialId = cable, quantity = 4m }, new { materialId = tap, quantity = 1m } }, unlisted)));
+            var second = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/5", ApiFixture.Form(ApiFixture.Report(id, new[] { new { materialId = cable, quantity = 4m }, new { materialId = tap, quantity = 1m } }, unlisted)));
             Assert.Equal(HttpStatusCode.OK, second.StatusCode);
 
             var read = await api.Get(ApiFixture.Technician, $"/api/interventions/{id}/reports/{report}");
@@ -159,18 +144,18 @@ namespace VELTADEX.Maintenance.API.Tests
         public async Task SavingAReportKeepsTheRulesOnStatusAndIntervention()
         {
             var id = await api.CreateIntervention("SAVE2");
-            var report = (int)(await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{id}/reports"))["reportId"];
+            var report = await api.StartReport(id);
 
-            var mismatch = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/5", ApiFixture.Form(Report(id + 1, new object[0])));
+            var mismatch = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/5", ApiFixture.Form(ApiFixture.Report(id + 1, new object[0])));
             Assert.Equal(HttpStatusCode.BadRequest, mismatch.StatusCode);
 
-            var suspended = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/4", ApiFixture.Form(Report(id, new object[0])));
+            var suspended = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/4", ApiFixture.Form(ApiFixture.Report(id, new object[0])));
             Assert.Equal(HttpStatusCode.OK, suspended.StatusCode);
-            var notClosing = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/3", ApiFixture.Form(Report(id, new object[0])));
+            var notClosing = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{id}/reports/{report}/3", ApiFixture.Form(ApiFixture.Report(id, new object[0])));
             Assert.Equal(HttpStatusCode.Forbidden, notClosing.StatusCode);
 
             var assigned = await api.CreateIntervention("SAVE2");
-            var notStarted = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{assigned}/reports/{report}/5", ApiFixture.Form(Report(assigned, new object[0])));
+            var notStarted = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{assigned}/reports/{report}/5", ApiFixture.Form(ApiFixture.Report(assigned, new object[0])));
             Assert.Equal(HttpStatusCode.Forbidden, notStarted.StatusCode);
         }
 
