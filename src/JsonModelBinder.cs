@@ -27,8 +27,17 @@ public class JsonModelBinder : IModelBinder
             var valueAsString = valueProviderResult.FirstValue;
 
             // Only the first value is parsed; JSON that deserializes to null also leaves the
-            // result unset.
-            var result = JsonConvert.DeserializeObject(valueAsString, bindingContext.ModelType);
+            // result unset, and text that is not JSON is a model-state error.
+            object result;
+            try
+            {
+                result = JsonConvert.DeserializeObject(valueAsString, bindingContext.ModelType);
+            }
+            catch (JsonException e)
+            {
+                bindingContext.ModelState.TryAddModelError(bindingContext.ModelName, e.Message);
+                return Task.CompletedTask;
+            }
 
             if (result != null)
             {

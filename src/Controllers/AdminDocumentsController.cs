@@ -96,7 +96,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                     return StatusCode(403, "Access to index not allowed");
 
                 var commonholdId = await GetContextCommonholdAsync(indexObj, userId);
-                var fileExtension = System.IO.Path.GetExtension(file.FileName).Substring(1);
+                var fileExtension = System.IO.Path.GetExtension(file.FileName).TrimStart('.');
                 var filename = CreateFilename(indexObj, fileExtension);
                 try
                 {
@@ -112,7 +112,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                         var thumbnail = category == "Images" ? GetThumbnail(fileStream) : GetThumbnail(filename);
 
                         // Add file to document Index and save it in context
-                        documents.Add(filename, JObject.FromObject(new { category = category, data = "data:image/" + fileExtension + ";base64," + thumbnail }));
+                        documents.Add(filename, JObject.FromObject(new { category = category, data = "data:image/bmp;base64," + thumbnail }));
                     }
                 }
                 catch (Exception ex)
@@ -140,7 +140,7 @@ namespace VELTADEX.Maintenance.API.Controllers
             using (Image image = Image.FromStream(fileStream))
             {
                 Size analyzedSize = GetThumbnailSize(image.Width, image.Height);
-                Image thumb = image.GetThumbnailImage(analyzedSize.Width, analyzedSize.Height, null, IntPtr.Zero);
+                using Image thumb = image.GetThumbnailImage(analyzedSize.Width, analyzedSize.Height, null, IntPtr.Zero);
                 try
                 {
                     return ImageToBase64(thumb, ImageFormat.Bmp); ;
@@ -160,7 +160,7 @@ namespace VELTADEX.Maintenance.API.Controllers
             using (var image = iconFromPath.ToBitmap())
             {
                 Size analyzedSize = GetThumbnailSize(image.Width, image.Height);
-                Image thumb = image.GetThumbnailImage(analyzedSize.Width, analyzedSize.Height, null, IntPtr.Zero);
+                using Image thumb = image.GetThumbnailImage(analyzedSize.Width, analyzedSize.Height, null, IntPtr.Zero);
                 try
                 {
                     return ImageToBase64(thumb, ImageFormat.Bmp); ;
@@ -219,7 +219,8 @@ namespace VELTADEX.Maintenance.API.Controllers
             var commonholdId = await GetContextCommonholdAsync(documentIndex, userId);
             var provider = GetProvider(category);
             var doc = provider.Get(id, new List<string>() { commonholdId });
-            return File(ReadFully(doc.Item1), "application/octet-stream", doc.Item2);
+            using (doc.Item1)
+                return File(ReadFully(doc.Item1), "application/octet-stream", doc.Item2);
         }
 
         [HttpDelete("{id}")]
@@ -373,7 +374,7 @@ namespace VELTADEX.Maintenance.API.Controllers
         private string CreateFilename(DocumentIndex index, string fileExtension)
         {
             var prefix = string.Equals(index.Context, "Intervention", StringComparison.InvariantCultureIgnoreCase) ? "INT" : "REP";
-            return prefix + "." + index.ContextId + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + fileExtension;
+            return prefix + "." + index.ContextId + "." + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "." + fileExtension;
         }
 
 

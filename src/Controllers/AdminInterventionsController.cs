@@ -313,12 +313,15 @@ namespace VELTADEX.Maintenance.API.Controllers
         private IQueryable<Intervention> FindByDates(Microsoft.AspNetCore.Http.IQueryCollection queryString, IQueryable<Intervention> model)
         {
             // Both bounds are inclusive, and each is skipped when absent or unparseable. An end
-            // date with no time parses as midnight, so validations later that day are excluded.
+            // date with no time takes in the whole of that day.
             if (DateTime.TryParse((string)queryString["start"], out var start))
                 model = model.Where(x => x.ValidatedOn >= start);
 
             if (DateTime.TryParse((string)queryString["end"], out var end))
-                model = model.Where(x => x.ValidatedOn <= end);
+            {
+                var nextDay = end.AddDays(1);
+                model = end == end.Date ? model.Where(x => x.ValidatedOn < nextDay) : model.Where(x => x.ValidatedOn <= end);
+            }
 
             return model;
         }

@@ -194,13 +194,17 @@ namespace VELTADEX.Maintenance.API.Controllers
             try
             {
                 logger.LogInformation($"Entering {this.GetType().Name}.Find");
-                var interventions = service.Find(commonholdId, page, pageSize, sort, search, this.UserId);
+                // Every match is read on one page, so that pending interventions are left out
+                // before paging and counting.
+                var interventions = service.Find(commonholdId, 1, int.MaxValue, sort, search, this.UserId);
 
                 if (!includePending.HasValue || includePending.Value == false)
                 {
                     interventions.Item1 = interventions.Item1.Where(x => x.StatusId >= 5);
                 }
-                var items = interventions.Item1.ToList();
+                var all = interventions.Item1.ToList();
+                interventions.Item2 = all.Count;
+                var items = all.Skip((page - 1) * pageSize).Take(pageSize).ToList();
 
                 return Ok(new PagedResultModel<InterventionHistoryEntityModel>
                 {

@@ -154,6 +154,10 @@ namespace VELTADEX.Maintenance.API.Services
                         dbData.Value = data.Value;
                     }
                 }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
+                }
             });
 
             return result;

@@ -130,6 +130,12 @@ namespace VELTADEX.Maintenance.API.Services
                 return new Result(false, "Argumentos inválidos");
             }
 
+            // A technician may only report on an intervention assigned to them.
+            if (!string.IsNullOrWhiteSpace(userId) && !await context.Interventions.AnyAsync(x => x.Id == data.InterventionId && x.Technician.ApplicationUserId == userId))
+            {
+                return new Result(false, "Argumentos inválidos");
+            }
+
             var dbData = new InterventionExternalReportModel
             {
                 InterventionId = data.InterventionId,
@@ -179,6 +185,10 @@ namespace VELTADEX.Maintenance.API.Services
                     dbData.ModifiedOn = data.ModifiedOn;
                     dbData.Images = data.Images;
                     dbData.Documents = data.Documents;
+                }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
                 }
             });
 

@@ -192,7 +192,7 @@ namespace VELTADEX.Maintenance.API.Services
                 }
 
                 // If the id is not found, or is owned by someone else, nothing changes and the
-                // save still reports success.
+                // result is a failure.
                 var model = query.FirstOrDefault(x => x.Id == data.Id);
 
                 if (model != null)
@@ -210,6 +210,10 @@ namespace VELTADEX.Maintenance.API.Services
                         // This includes the foreign key to the report.
                         context.Entry(model).CurrentValues.SetValues(data);
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
                 }
             }));
             return res;

@@ -187,8 +187,8 @@ namespace VELTADEX.Maintenance.API.Services
                         .Where(x => x.InterventionReport.Intervention.Technician.ApplicationUserId == userId);
                 }
 
-                // A missing or foreign id leaves the data untouched, and the result is still
-                // success.
+                // A missing or foreign id leaves the data untouched, and the result is a
+                // failure.
                 var model = query.FirstOrDefault(x => x.Id == data.Id);
 
                 if (model != null)
@@ -205,6 +205,10 @@ namespace VELTADEX.Maintenance.API.Services
                         // MaterialId and InterventionReportId.
                         context.Entry(model).CurrentValues.SetValues(data);
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
                 }
             }));
             return res;

@@ -207,7 +207,7 @@ namespace VELTADEX.Maintenance.API.Services
                 }
 
                 // When no report matches the Id, or it belongs to another user, nothing changes
-                // and the save still reports success.
+                // and the result is a failure.
                 var model = query.FirstOrDefault(x => x.Id == data.Id);
 
                 if (model != null)
@@ -225,6 +225,10 @@ namespace VELTADEX.Maintenance.API.Services
                     model.ModifiedOn = data.ModifiedOn;
                     model.Documents = data.Documents;
                     model.Images = data.Images;
+                }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
                 }
             });
 

@@ -266,6 +266,10 @@ namespace VELTADEX.Maintenance.API.Services
             // Intervention, for example "documents" for Documents. The property's value is
             // expected to hold JSON text.
             var prop = intervention.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            if (prop == null)
+            {
+                return null;
+            }
             var str = prop.GetValue(intervention) as string;
             // A null or non-string property value yields an empty JSON object instead of a parse
             // error.
@@ -415,6 +419,10 @@ namespace VELTADEX.Maintenance.API.Services
                             model.Images = data.Images;
                         }
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
                 }
             });
 

@@ -126,7 +126,7 @@ namespace VELTADEX.Maintenance.API.Services
 
             var result = await Execute(() => context.InterventionUnlistedMaterials.AddRange(data.Select(x => new InterventionUnlistedMaterialModel()
             {
-                InterventionReportId = x.InterventionReportId,
+                InterventionReportId = interventionReportId,
                 Description = x.Description ,
                 Quantity = x.Quantity,
                 Price = x.Price,
@@ -166,6 +166,10 @@ namespace VELTADEX.Maintenance.API.Services
                     {
                         context.Entry(entity).CurrentValues.SetValues(data);
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("Argumentos inválidos");
                 }
             });
 

@@ -73,7 +73,7 @@ namespace VELTADEX.Maintenance.API.Services
 
         public async Task<Result> CreateAsync(Manager data, string userId = null)
         {
-            if (!string.IsNullOrEmpty(data.Id) || context == null || !string.IsNullOrEmpty(userId))
+            if (string.IsNullOrEmpty(data.Id) || context == null)
             {
                 return new Result(false, "Argumentos inválidos");
             }

@@ -9,11 +9,11 @@ namespace VELTADEX.Maintenance.API.Services
     public static class ServiceExtensions
     {
         /// <summary>
-        /// Allows only a property path with an optional direction word, so client text cannot
-        /// inject other Dynamic LINQ syntax. Clauses are lower-cased before matching.
+        /// Allows only a property path with a sign or a direction word, not both, so client text
+        /// cannot inject other Dynamic LINQ syntax. Clauses are lower-cased before matching.
         /// </summary>
         private static readonly Regex SortClausePattern = new Regex(
-            @"^[+-]?[a-z_][a-z0-9_]*(\.[a-z_][a-z0-9_]*)*(\s+(asc|desc|ascending|descending))?$",
+            @"^([+-]?[a-z_][a-z0-9_]*(\.[a-z_][a-z0-9_]*)*|[a-z_][a-z0-9_]*(\.[a-z_][a-z0-9_]*)*\s+(asc|desc|ascending|descending))$",
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         /// <summary>

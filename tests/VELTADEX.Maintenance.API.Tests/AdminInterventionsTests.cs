@@ -68,7 +68,7 @@ namespace VELTADEX.Maintenance.API.Tests
             var (paid, _, _) = await FinishedIntervention("LIST4");
             await Pay(paid);
             var today = DateTime.Today.ToString("yyyy-MM-dd");
-            var validated = Ids(await api.Get("Admin", $"/api/admin/interventions?context=report&start={today}&end={DateTime.Today.AddDays(1):yyyy-MM-dd}"));
+            var validated = Ids(await api.Get("Admin", $"/api/admin/interventions?context=report&start={today}&end={today}"));
             Assert.Contains(paid, validated);
             Assert.DoesNotContain(assigned, validated);
             Assert.Empty(await api.Get("Admin", "/api/admin/interventions?context=report&end=2000-01-01"));
@@ -88,6 +88,8 @@ namespace VELTADEX.Maintenance.API.Tests
 
             Assert.True((bool)(await api.Json("Admin", HttpMethod.Delete, $"/api/admin/interventions/{id}"))["success"]);
             Assert.Equal(HttpStatusCode.NoContent, (await api.Send("Admin", HttpMethod.Get, $"/api/admin/interventions/{id}")).StatusCode);
+            var gone = await api.Json("Admin", HttpMethod.Put, $"/api/admin/interventions/{id}", new { commonholdId = "CRUD1", priorityId = 5, statusId = 2 });
+            Assert.False((bool)gone["success"]);
         }
 
         [Fact]

@@ -61,17 +61,20 @@ namespace VELTADEX.Maintenance.API.Tests
             var pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF\n");
 
             var image = await Post("Images", Index("Intervention", id), "foto.png", png);
+            // A second upload within the same second gets a name of its own.
+            var second = await Post("Images", Index("Intervention", id), "planta.png", png);
             var document = await Post("Documents", Index("Intervention", id), "orcamento.pdf", pdf);
+            var withoutExtension = await Post("Documents", Index("Intervention", id), "LEIAME", pdf);
             Assert.StartsWith($"INT.{id}.", image);
             Assert.EndsWith(".pdf", document);
             Assert.True(File.Exists(Path.Combine(api.FilesRoot, "Images", hold, image)));
             Assert.True(File.Exists(Path.Combine(api.FilesRoot, "Documents", hold, document)));
 
             var images = (JObject)await api.Get("Admin", $"/api/admin/documents?documentIndex={Uri.EscapeDataString(Index("Intervention", id))}&category=Images");
-            Assert.Equal(new[] { image }, images.Properties().Select(x => x.Name).ToArray());
-            Assert.StartsWith("data:image/png;base64,", (string)images[image]["data"]);
+            Assert.Equal(new[] { image, second }, images.Properties().Select(x => x.Name).ToArray());
+            Assert.StartsWith("data:image/bmp;base64,", (string)images[image]["data"]);
             var documents = (JObject)await api.Get("Admin", $"/api/admin/documents?documentIndex={Uri.EscapeDataString(Index("Intervention", id))}&category=Documents");
-            Assert.StartsWith("data:image/pdf;base64,", (string)documents[document]["data"]);
+            Assert.StartsWith("data:image/bmp;base64,", (string)documents[document]["data"]);
 
             var downloaded = await api.Send("Admin", HttpMethod.Get, $"/api/admin/documents/{image}?Context=Intervention&ContextId={id}&category=Images");
             Assert.Equal(png, await downloaded.Content.ReadAsByteArrayAsync());
@@ -79,7 +82,8 @@ namespace VELTADEX.Maintenance.API.Tests
             var deleted = await api.Json("Admin", HttpMethod.Delete, $"/api/admin/documents/{document}?Context=Intervention&ContextId={id}&category=Documents");
             Assert.True((bool)deleted["deleted"]);
             Assert.False(File.Exists(Path.Combine(api.FilesRoot, "Documents", hold, document)));
-            Assert.Empty((JObject)await api.Get("Admin", $"/api/admin/documents?documentIndex={Uri.EscapeDataString(Index("Intervention", id))}&category=Documents"));
+            var kept = (JObject)await api.Get("Admin", $"/api/admin/documents?documentIndex={Uri.EscapeDataString(Index("Intervention", id))}&category=Documents");
+            Assert.Equal(new[] { withoutExtension }, kept.Properties().Select(x => x.Name).ToArray());
         }
 
         [Fact]

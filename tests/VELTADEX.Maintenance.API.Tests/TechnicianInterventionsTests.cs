@@ -78,8 +78,10 @@ namespace VELTADEX.Maintenance.API.Tests
             var search = await api.Get(ApiFixture.Technician, $"/api/interventions/Find?commonholdId={hold}&includePending=true&search=iniciado%20{DateTime.Today:yyyy-MM}");
             Assert.Equal(new[] { ids[2], ids[1] }, search["items"].Select(x => (int)x["id"]).ToArray());
 
-            var closed = await api.Get(ApiFixture.Technician, $"/api/interventions/Find?commonholdId={hold}");
+            // Pending interventions are left out before paging and counting.
+            var closed = await api.Get(ApiFixture.Technician, $"/api/interventions/Find?commonholdId={hold}&pageSize=1");
             Assert.Equal(new[] { ids[0] }, closed["items"].Select(x => (int)x["id"]).ToArray());
+            Assert.Equal(1, (int)closed["totalItems"]);
             Assert.Equal("Finalizado", (string)closed["items"][0]["status"]);
         }
 
@@ -103,6 +105,15 @@ namespace VELTADEX.Maintenance.API.Tests
             Assert.Equal(HttpStatusCode.OK, suspended.StatusCode);
             var resumed = await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{first}/reports");
             Assert.Equal((int)started["reportId"], (int)resumed["reportId"]);
+
+            // The count takes in every intervention of the commonhold, not only the first ten.
+            var busy = "BUSY" + Guid.NewGuid().ToString("N");
+            for (var i = 0; i < 11; i++)
+            {
+                await api.StartReport(await api.CreateIntervention(busy));
+            }
+            var twelfth = await api.Json(ApiFixture.Technician, HttpMethod.Post, $"/api/interventions/{await api.CreateIntervention(busy)}/reports");
+            Assert.Equal(11, (int)twelfth["pendingInterventions"]);
         }
 
         [Fact]
@@ -157,6 +168,7 @@ namespace VELTADEX.Maintenance.API.Tests
             var assigned = await api.CreateIntervention("SAVE2");
             var notStarted = await api.Send(ApiFixture.Technician, HttpMethod.Put, $"/api/interventions/{assigned}/reports/{report}/5", ApiFixture.Form(ApiFixture.Report(assigned, new object[0])));
             Assert.Equal(HttpStatusCode.Forbidden, notStarted.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await api.Send(ApiFixture.Technician, HttpMethod.Get, $"/api/interventions/{id}/reports/999999")).StatusCode);
         }
 
         [Fact]
@@ -186,6 +198,7 @@ namespace VELTADEX.Maintenance.API.Tests
             var report = await api.Get(ApiFixture.Technician, $"/api/interventions/{id}/externalreports/{reportId}");
             Assert.Equal("Empresa externa", (string)report["observations"]);
             Assert.Equal(id, (int)report["interventionId"]);
+            Assert.Equal(HttpStatusCode.NotFound, (await api.Send(ApiFixture.Technician, HttpMethod.Get, $"/api/interventions/{id}/externalreports/999999")).StatusCode);
             Assert.Equal(new[] { 3.2m, 12.5m }, api.Db(c => c.InterventionExternalMaterials.Where(x => x.InterventionExternalReportId == reportId).Select(x => x.Value).OrderBy(x => x).ToArray()));
             Assert.Equal(80m, api.Db(c => c.InterventionExternalServices.Single(x => x.InterventionExternalReportId == reportId).Value));
         }

@@ -56,7 +56,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
             {
                 try
                 {
-                    var result = await interventionExternalReportService.CreateAsync(report);
+                    var result = await interventionExternalReportService.CreateAsync(report, userId);
 
                     if (result.Success)
                     {
@@ -140,8 +140,8 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
         {
             var report = await interventionExternalReportService.GetAsync(id, userId);
 
-            // report is not checked for null here, so an unknown id or a report hidden from userId
-            // throws instead of returning null.
+            // An unknown id or a report hidden from userId gives null.
+            if (report == null) return null;
             var materials = interventionExternalMaterialService.List().Where(x => x.InterventionExternalReportId == report.Id).ToList();
             var services = interventionExternalServiceService.List().Where(x => x.InterventionExternalReportId == report.Id).ToList();
 
@@ -200,11 +200,10 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                     var intervention = await interventionService.GetAsync(data.InterventionId);
                     if (intervention != null)
                     {
-                        var interventionHistoryQuery = interventionService.Find(intervention.CommonholdId, 1, 10, null, null, userId);
+                        var interventionHistoryQuery = interventionService.Find(intervention.CommonholdId, 1, int.MaxValue, null, null, userId);
                         if (interventionHistoryQuery.Item1 != null)
                         {
-                            // Counts only the first page of at most 10 interventions for the
-                            // commonhold, so the figure is capped by that page size.
+                            // Counts every intervention of the commonhold, read on one page.
                             var prevCount = interventionHistoryQuery.Item1.Count(x => x.StatusId < (int)AppEnums.EnumInterventionState.Completed);
                             // The count is reduced by one and floored at zero, e.g. 3 open jobs
                             // give 2; a failure here is only logged and the created report is

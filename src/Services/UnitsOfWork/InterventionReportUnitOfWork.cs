@@ -226,12 +226,15 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
         }
 
         /// <summary>
-        /// Unlike the document and image getters, a missing report is not checked, and reading its
-        /// fields throws.
+        /// Like the document and image getters, returns null when the report is not found.
         /// </summary>
         public async Task<InterventionReportEntityModel> GetAsync(int id, string userId = null)
         {
             var interventionReport = await interventionReportService.GetAsync(id, userId);
+            if (interventionReport == null)
+            {
+                return null;
+            }
 
             var materials = interventionMaterialService.List(null)
                 .Where(x => x.InterventionReportId == id)
@@ -326,9 +329,9 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                     var intrv = await interventionService.GetAsync(data.InterventionId, null);
                     if (intrv != null)
                     {
-                        // Only the first page of 10 interventions for the property is read, so the
-                        // count can never go above 10.
-                        var list = interventionService.Find(intrv.CommonholdId, 1, 10, null, null, userId);
+                        // Every intervention of the property is read on one page, so none is
+                        // left out of the count.
+                        var list = interventionService.Find(intrv.CommonholdId, 1, int.MaxValue, null, null, userId);
                         if (list.Item1 != null)
                         {
                             // Status ids below 5 are treated as still pending.

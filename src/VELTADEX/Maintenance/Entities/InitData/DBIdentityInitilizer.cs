@@ -21,8 +21,8 @@ namespace VELTADEX.Maintenance.Entities.InitData
         {
             var context = serviceProvider.GetRequiredService<VELTADEXMaintenanceDbContext>();
 
-            // Any failure is only written to the console, so start-up continues even when
-            // migration or seeding fails.
+            // Any failure is written to the console and stops the start-up, so the program never
+            // runs with a missing schema or identity data.
             try
             {
                 InitializeContext(context, env);
@@ -42,6 +42,7 @@ namespace VELTADEX.Maintenance.Entities.InitData
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
 
@@ -156,6 +157,10 @@ namespace VELTADEX.Maintenance.Entities.InitData
                 if (result.Succeeded)
                 {
                     appUser = newAppUser;
+                }
+                else
+                {
+                    Console.WriteLine($"Unable to create user {userName}: {string.Join(" ", result.Errors.Select(x => x.Description))}");
                 }
             }
 
