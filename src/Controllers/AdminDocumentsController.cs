@@ -143,7 +143,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                 using Image thumb = image.GetThumbnailImage(analyzedSize.Width, analyzedSize.Height, null, IntPtr.Zero);
                 try
                 {
-                    return ImageToBase64(thumb, ImageFormat.Bmp); ;
+                    return ImageToBase64(thumb, ImageFormat.Bmp);
 
                 }
                 catch (Exception ex)
@@ -163,7 +163,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                 using Image thumb = image.GetThumbnailImage(analyzedSize.Width, analyzedSize.Height, null, IntPtr.Zero);
                 try
                 {
-                    return ImageToBase64(thumb, ImageFormat.Bmp); ;
+                    return ImageToBase64(thumb, ImageFormat.Bmp);
 
                 }
                 catch (Exception ex)
@@ -314,14 +314,11 @@ namespace VELTADEX.Maintenance.API.Controllers
             switch (context)
             {
                 case "intervention":
-                    var intervention = await interventionService.GetDocumentsAsync(int.Parse(index.ContextId), category, userId);
-                    return intervention;
+                    return await interventionService.GetDocumentsAsync(int.Parse(index.ContextId), category, userId);
                 case "interventionreport":
-                    var report = await interventionReportService.GetDocumentsAsync(int.Parse(index.ContextId), category, userId);
-                    return report;
+                    return await interventionReportService.GetDocumentsAsync(int.Parse(index.ContextId), category, userId);
                 case "interventionexternalreport":
-                    var externalReport = await interventionExternalReportService.GetDocumentsAsync(int.Parse(index.ContextId), category, userId);
-                    return externalReport;
+                    return await interventionExternalReportService.GetDocumentsAsync(int.Parse(index.ContextId), category, userId);
             }
 
             return null;
@@ -337,10 +334,8 @@ namespace VELTADEX.Maintenance.API.Controllers
                     var intervention = await interventionService.GetAsync(int.Parse(index.ContextId), userId);
                     if (intervention != null)
                     {
-                        var property1 = intervention.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-                        property1.SetValue(intervention, documentList.ToString());
-                        var result1 = await interventionService.UpdateAsync(intervention, userId);
-                        return result1;
+                        intervention.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase).SetValue(intervention, documentList.ToString());
+                        return await interventionService.UpdateAsync(intervention, userId);
                     }
 
                     return new Result(false, "Intervention not found");
@@ -348,10 +343,8 @@ namespace VELTADEX.Maintenance.API.Controllers
                     var report = await interventionReportService.GetAsync(int.Parse(index.ContextId), userId);
                     if (report != null)
                     {
-                        var property2 = report.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-                        property2.SetValue(report, documentList.ToString());
-                        var result2 = await interventionReportService.UpdateAsync(report, userId);
-                        return result2;
+                        report.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase).SetValue(report, documentList.ToString());
+                        return await interventionReportService.UpdateAsync(report, userId);
                     }
 
                     return new Result(false, "Intervention report not found");
@@ -359,10 +352,8 @@ namespace VELTADEX.Maintenance.API.Controllers
                     var externalReport = await interventionExternalReportService.GetAsync(int.Parse(index.ContextId), userId);
                     if (externalReport != null)
                     {
-                        var property3 = externalReport.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-                        property3.SetValue(externalReport, documentList.ToString());
-                        var result3 = await interventionExternalReportService.UpdateAsync(externalReport, userId);
-                        return result3;
+                        externalReport.GetType().GetProperty(category, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase).SetValue(externalReport, documentList.ToString());
+                        return await interventionExternalReportService.UpdateAsync(externalReport, userId);
                     }
 
                     return new Result(false, "Intervention external report not found");

@@ -222,7 +222,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                 // On success the response carries model.Id, which relies on CreateAsync filling in
                 // the id on the passed instance. On failure the service message comes back with
                 // status 500, and nothing is logged.
-                if (result.Success == true)
+                if (result.Success)
                     return Ok(model.Id);
 
                 return StatusCode(500, result.Message);
@@ -270,7 +270,7 @@ namespace VELTADEX.Maintenance.API.Controllers
         /// </summary>
         private IQueryable<Intervention> FindByDelay(Microsoft.AspNetCore.Http.IQueryCollection queryString, IQueryable<Intervention> model)
         {
-            model = model.Where(x => x.StatusId < 5);
+            model = model.Where(x => x.StatusId < (int)AppEnums.EnumInterventionState.Completed);
 
             // Without a parseable "priority", no priority or age filter is applied, so every open
             // intervention is returned.
@@ -299,7 +299,7 @@ namespace VELTADEX.Maintenance.API.Controllers
             if (priority != null && !string.IsNullOrEmpty(priority.Options))
             {
                 // Malformed JSON throws here, and the exception reaches List's catch as a 500.
-                var options = Newtonsoft.Json.Linq.JObject.Parse(priority.Options);
+                var options = JObject.Parse(priority.Options);
                 if (options.TryGetValue("delay", out var delay))
                 {
                     // Value<int> throws if "delay" cannot be converted to an integer.

@@ -86,11 +86,9 @@ namespace VELTADEX.Maintenance.API.Services
                 }
 
 
-                var retorno = await query
+                return await query
                     .FirstOrDefaultAsync(x => x.Id == id)
                 ;
-
-                return retorno;
             }
             catch (Exception ex)
             {
@@ -114,7 +112,7 @@ namespace VELTADEX.Maintenance.API.Services
                 Value = data.Value
             };
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 context.InterventionExternalServices.Add(model);
 
@@ -127,7 +125,7 @@ namespace VELTADEX.Maintenance.API.Services
                     context.Entry(model).State = EntityState.Detached;
                     throw new InvalidOperationException("Argumentos inválidos");
                 }
-            }));
+            });
 
             if (res.Success)
             {
@@ -147,7 +145,7 @@ namespace VELTADEX.Maintenance.API.Services
             if (!data.Any())
                 return new Result(true);
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 // Each item's own report id is ignored. Every entry is attached to
                 // interventionReportId instead.
@@ -170,7 +168,7 @@ namespace VELTADEX.Maintenance.API.Services
                         context.Entry(m).State = EntityState.Detached;
                     throw new InvalidOperationException("Argumentos inválidos");
                 }
-            }));
+            });
 
             return res;
         }
@@ -180,7 +178,7 @@ namespace VELTADEX.Maintenance.API.Services
             if (data.Id <= 0 || this.context == null)
                 return new Result(false, "Argumentos inválidos");
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 IQueryable<InterventionExternalServiceModel> query = context.InterventionExternalServices;
 
@@ -215,7 +213,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     throw new InvalidOperationException("Argumentos inválidos");
                 }
-            }));
+            });
             return res;
         }
 
@@ -224,7 +222,7 @@ namespace VELTADEX.Maintenance.API.Services
             if (interventionReportId <= 0 || this.context == null)
                 return new Result(false, "Argumentos inválidos");
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 IQueryable<InterventionExternalServiceModel> query = context.InterventionExternalServices;
 
@@ -243,7 +241,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     context.InterventionExternalServices.RemoveRange(models);
                 }
-            }));
+            });
 
             return res;
         }

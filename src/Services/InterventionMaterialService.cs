@@ -84,11 +84,9 @@ namespace VELTADEX.Maintenance.API.Services
                 }
 
 
-                var retorno = await query
+                return await query
                     .FirstOrDefaultAsync(x => x.Id == id)
                 ;
-
-                return retorno;
             }
             catch (Exception ex)
             {
@@ -112,7 +110,7 @@ namespace VELTADEX.Maintenance.API.Services
                 Quantity = data.Quantity
             };
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 context.InterventionMaterials.Add(model);
 
@@ -125,7 +123,7 @@ namespace VELTADEX.Maintenance.API.Services
                     context.Entry(model).State = EntityState.Detached;
                     throw new InvalidOperationException("Argumentos inválidos");
                 }
-            }));
+            });
 
             if (res.Success)
             {
@@ -144,7 +142,7 @@ namespace VELTADEX.Maintenance.API.Services
             if (!data.Any())
                 return new Result(true);
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 // Each item's InterventionReportId is overridden by interventionReportId, so the
                 // whole batch lands on one report.
@@ -166,7 +164,7 @@ namespace VELTADEX.Maintenance.API.Services
                         context.Entry(m).State = EntityState.Detached;
                     throw new InvalidOperationException("Argumentos inválidos");
                 }
-            }));
+            });
 
             return res;
         }
@@ -176,7 +174,7 @@ namespace VELTADEX.Maintenance.API.Services
             if (data.Id <= 0 || this.context == null)
                 return new Result(false, "Argumentos inválidos");
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 IQueryable<InterventionMaterialModel> query = context.InterventionMaterials;
 
@@ -210,7 +208,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     throw new InvalidOperationException("Argumentos inválidos");
                 }
-            }));
+            });
             return res;
         }
 
@@ -219,7 +217,7 @@ namespace VELTADEX.Maintenance.API.Services
             if (interventionReportId <= 0 || this.context == null)
                 return new Result(false, "Argumentos inválidos");
 
-            var res = await this.Execute((() =>
+            var res = await this.Execute(() =>
             {
                 IQueryable<InterventionMaterialModel> query = context.InterventionMaterials;
 
@@ -238,7 +236,7 @@ namespace VELTADEX.Maintenance.API.Services
                 {
                     context.InterventionMaterials.RemoveRange(models);
                 }
-            }));
+            });
 
             return res;
         }

@@ -180,9 +180,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
 
         public async Task<InterventionExternalReport> GetCurrentReportAsync(int interventionId, string userId = null)
         {
-            var report = await interventionExternalReportService.GetCurrentReportAsync(interventionId, userId);
-
-            return report;
+            return await interventionExternalReportService.GetCurrentReportAsync(interventionId, userId);
         }
 
         /// <summary>
