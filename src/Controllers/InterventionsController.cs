@@ -200,7 +200,7 @@ namespace VELTADEX.Maintenance.API.Controllers
 
                 if (!includePending.HasValue || includePending.Value == false)
                 {
-                    interventions.Item1 = interventions.Item1.Where(x => x.StatusId >= 5);
+                    interventions.Item1 = interventions.Item1.Where(x => x.StatusId >= (int)AppEnums.EnumInterventionState.Completed);
                 }
                 var all = interventions.Item1.ToList();
                 interventions.Item2 = all.Count;
@@ -300,7 +300,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                     DateStart = DateTime.Now,
 
                 };
-                var service = (this.service as InterventionService);
+                var service = this.service as InterventionService;
                 var parent = await service.GetAsync(intervention, this.UserId);
                 if (parent == null)
                 {
@@ -312,10 +312,10 @@ namespace VELTADEX.Maintenance.API.Controllers
                 }
                 int reportId = 0;
                 int pendingInterventions = 0;
-                var reportValidation = await reportUnitOfWork.GetCurrentReportAsync(intervention, this.UserId);
-                if (reportValidation != null && parent.StatusId== 4)
+                var currentReport = await reportUnitOfWork.GetCurrentReportAsync(intervention, this.UserId);
+                if (currentReport != null && parent.StatusId == 4)
                 {
-                    reportId = reportValidation.Id;
+                    reportId = currentReport.Id;
                 }
                 else
                 {
@@ -363,7 +363,7 @@ namespace VELTADEX.Maintenance.API.Controllers
                 {
                     return StatusCode(404);
                 }
-                if (parent.StatusId < 3 || parent.StatusId > 4 || (parent.StatusId == 4 && status != 5))
+                if (parent.StatusId < 3 || parent.StatusId > 4 || (parent.StatusId == 4 && status != (int)AppEnums.EnumInterventionState.Completed))
                 {
                     return StatusCode(403, "Intervention status does not allow updates");
                 }

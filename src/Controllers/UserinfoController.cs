@@ -67,11 +67,11 @@ namespace VELTADEX.Maintenance.API.Controllers
 
             // The technician id is looked up with the Identity user id, the same key used by the
             // userId route on the technicians controller.
-            var consultor = await _technicianService.GetByUserIdAsync(user.Id);
+            var technician = await _technicianService.GetByUserIdAsync(user.Id);
             // The technician id goes out under "kid" and is left out entirely for non-technicians,
             // so clients must check that the key exists.
-            if (consultor != null)
-                claims["kid"] = (int)consultor.Id; // se coloca en consultor para evitar break changes
+            if (technician != null)
+                claims["kid"] = technician.Id;
 
 
             return Json(claims);

@@ -155,7 +155,7 @@ namespace VELTADEX.Maintenance.API.Services
                     filtered = filtered.Where(x => x.TechnicianId == userId);
                 }
 
-                var ids = filtered.Select(x => x.Intervention).AsQueryable();
+                var history = filtered.Select(x => x.Intervention).AsQueryable();
 
                 // Every space-separated word must match at least one field, so the words are
                 // combined with AND. Repeated spaces produce no empty terms.
@@ -168,27 +168,27 @@ namespace VELTADEX.Maintenance.API.Services
                         // case-insensitive. Dates are "yyyy-MM-dd" strings, so a term like
                         // "2019-0" matches on partial dates.
                         var lower = restriction.ToLowerInvariant();
-                        ids = ids.Where(x => x.Id.ToString().Contains(lower) ||
-                                             x.Status.ToLowerInvariant().Contains(lower) ||
-                                             x.DateStart.Contains(lower) ||
-                                             x.DateEnd != null && x.DateEnd.Contains(lower));
+                        history = history.Where(x => x.Id.ToString().Contains(lower) ||
+                                                     x.Status.ToLowerInvariant().Contains(lower) ||
+                                                     x.DateStart.Contains(lower) ||
+                                                     x.DateEnd != null && x.DateEnd.Contains(lower));
                     }
                 }
 
                 if (sort != null && sort.Length > 0)
                 {
-                    ids = ids.ApplySorting(sort);
+                    history = history.ApplySorting(sort);
                 }
                 else
                 {
                     // Without an explicit sort, newest ids come first so that paging stays
                     // deterministic.
-                    ids = ids.OrderByDescending(x => x.Id);
+                    history = history.OrderByDescending(x => x.Id);
                 }
 
                 // The commonhold's reports were read before grouping, so grouping, search, sort,
                 // Count and Skip/Take run in memory, and the returned IQueryable wraps that list.
-                var filteredList = ids.ToList();
+                var filteredList = history.ToList();
                 var count = filteredList.Count;
 
                 var paginated = filteredList.Skip(startRow).Take(pageSize);
@@ -546,7 +546,7 @@ namespace VELTADEX.Maintenance.API.Services
                                   .ThenInclude(x => x.Material)
                                   .Include(x => x.Reports)
                                   .ThenInclude(x => x.UnlistedMaterials)
-                                  .Where(x => x.Id == id && x.StatusId == 5)
+                                  .Where(x => x.Id == id && x.StatusId == (int)AppEnums.EnumInterventionState.Completed)
                                   .Select(x => new InterventionValidationEntityModel
                                   {
                                       Id = x.Id,
@@ -741,7 +741,7 @@ namespace VELTADEX.Maintenance.API.Services
                                     .Include(x => x.Intervention)
                                     .Include(x => x.Materials)
                                     .Include(x => x.Services)
-                                    .Where(x => x.InterventionId == id && x.Intervention.StatusId == 5)
+                                    .Where(x => x.InterventionId == id && x.Intervention.StatusId == (int)AppEnums.EnumInterventionState.Completed)
                                     .Select(x => new InterventionExternalReportEntityModel
                                     {
                                         Id = x.Id,

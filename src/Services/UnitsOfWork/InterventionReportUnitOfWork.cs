@@ -109,12 +109,12 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                         Save();
                         // Fetching the intervention is the last step, so status and full sweep
                         // change only once both material lists have been written.
-                        var intrv = await interventionService.GetAsync(report.InterventionId, userId);
-                        if (intrv != null)
+                        var intervention = await interventionService.GetAsync(report.InterventionId, userId);
+                        if (intervention != null)
                         {
-                            intrv.StatusId = interventionStatus;
-                            intrv.FullSweep = fullSweep;
-                            res = await interventionService.UpdateAsync(intrv, userId);
+                            intervention.StatusId = interventionStatus;
+                            intervention.FullSweep = fullSweep;
+                            res = await interventionService.UpdateAsync(intervention, userId);
                         }
                         else
                         {
@@ -247,7 +247,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                 .Select(x => x.MaterialId)
                 .ToList();
 
-            var old_materials = materialService.List(null)
+            var catalogueMaterials = materialService.List(null)
                 .Where(x => materialIds.Contains(x.Id))
                 .ToList();
 
@@ -267,7 +267,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
                     {
                         Id = x.Id,
                         MaterialId = x.MaterialId,
-                        Name = old_materials.FirstOrDefault(z => z.Id == x.MaterialId)?.Name,
+                        Name = catalogueMaterials.FirstOrDefault(z => z.Id == x.MaterialId)?.Name,
                         Quantity = x.Quantity
                     })
                     .ToList(),
@@ -290,8 +290,7 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
             }
             // The stored documents text must be a JSON object; an array or scalar makes
             // JObject.Parse throw.
-            JObject res = JObject.Parse(interventionReport.Documents ?? "{}");
-            return res;
+            return JObject.Parse(interventionReport.Documents ?? "{}");
         }
 
         public async Task<JObject> GetImagesAsync(int reportId, string userId = null)
@@ -303,15 +302,12 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
             }
             // Same rules as for documents: null text gives an empty object and non-object JSON
             // throws.
-            JObject res = JObject.Parse(interventionReport.Images ?? "{}");
-            return res;
+            return JObject.Parse(interventionReport.Images ?? "{}");
         }
 
         public async Task<InterventionReport> GetCurrentReportAsync(int interventionId, string userId = null)
         {
-            var interventionReport = await interventionReportService.GetCurrentReportAsync(interventionId, userId);
-
-            return interventionReport;
+            return await interventionReportService.GetCurrentReportAsync(interventionId, userId);
         }
 
         /// <summary>
@@ -326,16 +322,16 @@ namespace VELTADEX.Maintenance.API.Services.UnitsOfWork
             {
                 try
                 {
-                    var intrv = await interventionService.GetAsync(data.InterventionId, null);
-                    if (intrv != null)
+                    var intervention = await interventionService.GetAsync(data.InterventionId, null);
+                    if (intervention != null)
                     {
                         // Every intervention of the property is read on one page, so none is
                         // left out of the count.
-                        var list = interventionService.Find(intrv.CommonholdId, 1, int.MaxValue, null, null, userId);
+                        var list = interventionService.Find(intervention.CommonholdId, 1, int.MaxValue, null, null, userId);
                         if (list.Item1 != null)
                         {
                             // Status ids below 5 are treated as still pending.
-                            var pendingInterventionsNbr = list.Item1.Count(x => x.StatusId < 5);
+                            var pendingInterventionsNbr = list.Item1.Count(x => x.StatusId < (int)AppEnums.EnumInterventionState.Completed);
                             //if its 0 there are no more interventions pending
                             res.RelatedData = Math.Max(0, pendingInterventionsNbr - 1);
                         }
